@@ -1,0 +1,170 @@
+using Ixderix.SecureData.Enterprise.SqlClr;
+using System;
+using System.Xml.Serialization;
+using System.IO;
+using System.IO.Compression;
+using System.Collections.Generic;
+using System.Text;
+
+namespace IxderixSQLCLRWrapper
+{
+  public class Utility
+  {
+    public static bool IsEmptyOrNull(string arg)
+    {
+      if (arg == null || arg.Length == 0) return true;
+
+      return false;
+    }
+
+    public static bool NotNull(string arg)
+    {
+      if (arg == null || arg.Length == 0) return false;
+
+      return true;
+    }
+
+    public static string encrypyDecrypt(string input, string seed)
+    {
+      char[] key = ("KEY_PREFIX" + seed + "KEY_SUFFIX").ToCharArray();
+      char[] output = new char[input.Length];
+      for (int i = 0; i < input.Length; i++)
+      {
+        output[i] = (char)(input[i] ^ key[i % key.Length]);
+      }
+      return new string(output);
+    }
+
+    public static string GetHexString(string input)
+    {
+      StringBuilder myBuilder = new StringBuilder();
+      foreach (char c in input.ToCharArray())
+      {
+        int tmp = Convert.ToInt32(c);
+        string hex = String.Format("{0:X}", tmp);
+        myBuilder.Append(hex + " ");
+      }
+
+      return myBuilder.ToString();
+    }
+
+    public static string GetStringFromHex(string input)
+    {
+      StringBuilder myBuilder = new StringBuilder();
+      string[] hexValuesSplit = input.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+
+      foreach (String hex in hexValuesSplit)
+      {
+        string value = char.ConvertFromUtf32(Convert.ToInt32(hex, 16));
+        myBuilder.Append(value);
+      }
+
+      return myBuilder.ToString();
+    }
+
+    public static void WriteToXmlZipFile<T>(string filePath, T objectToWrite) where T : new()
+    {
+      using (System.IO.FileStream outfile = System.IO.File.Create(filePath))
+      {
+        using (System.IO.Compression.GZipStream gzipStream = new System.IO.Compression.GZipStream(outfile, System.IO.Compression.CompressionMode.Compress))
+        {
+          using (StreamWriter streamWriter = new StreamWriter(gzipStream))
+          {
+            XmlSerializer serializer = new XmlSerializer(typeof(T));
+            serializer.Serialize(streamWriter, objectToWrite);
+            return;
+          }
+        }
+      }
+    }
+
+    public static T ReadFromXmlZipFile<T>(string filePath) where T : new()
+    {
+      using (FileStream isinfile = File.OpenRead(filePath))
+      {
+        using (GZipStream gzipStream = new GZipStream(isinfile, CompressionMode.Decompress, true))
+        {
+          using (StreamReader streamReader = new StreamReader(gzipStream))
+          {
+            XmlSerializer serializer = new XmlSerializer(typeof(T));
+            return (T)serializer.Deserialize(streamReader);
+          }
+        }
+      }
+    }
+
+    [Serializable]
+    public class MyFileCryptoKey
+    {
+      public List<MyCryptoKey> KeyStore { get; set; }
+
+      public static void SaveKeyStore(string fileName, MyFileCryptoKey ks)
+      {
+        ks.EncryptKeyStore();
+        Utility.WriteToXmlZipFile<MyFileCryptoKey>(fileName, ks);
+      }
+
+      public static MyFileCryptoKey ReadKeyStore(string fileName)
+      {
+        MyFileCryptoKey returnValue = Utility.ReadFromXmlZipFile<MyFileCryptoKey>(fileName);
+        returnValue.DencryptKeyStore();
+        return returnValue;
+      }
+
+      private void EncryptKeyStore()
+      {
+        for (int i = 0; i < KeyStore.Count; i++)
+        {
+          string tmpURL = KeyStore[i].URL;
+          string tmpPassword = KeyStore[i].Password;
+          string tmpKeyName = KeyStore[i].KeyName;
+          string tmpUserName = KeyStore[i].UserName;
+          string tmpIdentifier = KeyStore[i].Identifier;
+
+          KeyStore[i].URL = Utility.GetHexString(Utility.encrypyDecrypt(tmpURL, Environment.MachineName));
+          KeyStore[i].Password = Utility.GetHexString(Utility.encrypyDecrypt(tmpPassword, Environment.MachineName));
+          KeyStore[i].KeyName = Utility.GetHexString(Utility.encrypyDecrypt(tmpKeyName, Environment.MachineName));
+          KeyStore[i].UserName = Utility.GetHexString(Utility.encrypyDecrypt(tmpUserName, Environment.MachineName));
+          KeyStore[i].Identifier = Utility.GetHexString(Utility.encrypyDecrypt(tmpIdentifier, Environment.MachineName));
+        }
+      }
+
+      private void DencryptKeyStore()
+      {
+        for (int i = 0; i < KeyStore.Count; i++)
+        {
+          string tmpURL = Utility.GetStringFromHex(KeyStore[i].URL);
+          string tmpPassword = Utility.GetStringFromHex(KeyStore[i].Password);
+          string tmpKeyName = Utility.GetStringFromHex(KeyStore[i].KeyName);
+          string tmpUserName = Utility.GetStringFromHex(KeyStore[i].UserName);
+          string tmpIdentifier = Utility.GetStringFromHex(KeyStore[i].Identifier);
+
+          KeyStore[i].URL = Utility.encrypyDecrypt(tmpURL, Environment.MachineName);
+          KeyStore[i].Password = Utility.encrypyDecrypt(tmpPassword, Environment.MachineName);
+          KeyStore[i].KeyName = Utility.encrypyDecrypt(tmpKeyName, Environment.MachineName);
+          KeyStore[i].UserName = Utility.encrypyDecrypt(tmpUserName, Environment.MachineName);
+          KeyStore[i].Identifier = Utility.encrypyDecrypt(tmpIdentifier, Environment.MachineName);
+        }
+      }
+    }
+
+    [Serializable]
+    public class MyCryptoKey
+    {
+      public string UserName { get; set; }
+
+      public string Password { get; set; }
+
+      public string URL { get; set; }
+
+      public string KeyName { get; set; }
+
+      public string Identifier { get; set; }
+
+      public override string ToString()
+      {
+        return KeyName;
+      }
+    }
+  }
+}
