@@ -4,7 +4,7 @@ using System.Data.SqlTypes;
 using Microsoft.SqlServer.Server;
 using System.Collections.Generic;
 using System.Text;
-using Utility;
+using static IxderixSQLCLRWrapper.Utility;
 
 namespace IxderixSQLCLRWrapper
 {
@@ -28,7 +28,7 @@ namespace IxderixSQLCLRWrapper
         [Microsoft.SqlServer.Server.SqlFunction]
         public static SqlString Encrypt(string format, string plaintext, string keyname)
         {
-            if (Utility.Utility.IsEmptyOrNull(plaintext))
+            if (Utility.IsEmptyOrNull(plaintext))
                 return plaintext;
             string cipher = "";
             StringBuilder sb = new StringBuilder();
@@ -99,7 +99,7 @@ namespace IxderixSQLCLRWrapper
         [Microsoft.SqlServer.Server.SqlFunction]
         public static SqlString Decrypt(string format, string ciphertext, string keyname)
         {
-            if (Utility.Utility.IsEmptyOrNull(ciphertext))
+            if (Utility.IsEmptyOrNull(ciphertext))
                 return ciphertext;
             string plaintext = "";
             StringBuilder sb = new StringBuilder();
@@ -348,11 +348,11 @@ namespace IxderixSQLCLRWrapper
         {
             String returnString = "Passed.";
             LibraryContext.Builder Builder = new LibraryContext.Builder();
-            if (Utility.Utility.NotNull(policyURL))
+            if (Utility.NotNull(policyURL))
                 Builder = Builder.SetPolicyURL(policyURL);
-            if (Utility.Utility.NotNull(fileCachePath))
+            if (Utility.NotNull(fileCachePath))
                 Builder = Builder.SetFileCachePath(fileCachePath);
-            if (Utility.Utility.NotNull(productId))
+            if (Utility.NotNull(productId))
                 Builder = Builder.SetClientIdProduct(productId, productVersion);
             Builder = Builder.EnableMemoryCache(enableMemoryCache);
             Builder = Builder.AllowShortFPE(allowShortFPE);
@@ -423,7 +423,7 @@ namespace IxderixSQLCLRWrapper
 			String returnString = "";
             Ixderix.SecureData.Enterprise.SqlClr.FPE FPEObject = null;
 			try{
-			    if (Utility.Utility.IsEmptyOrNull(plaintext))
+			    if (Utility.IsEmptyOrNull(plaintext))
 					return plaintext;	
 				
 				FPEObject = FPEFactory.GetFPEObject(format, identity, sharedSecret, username, 
@@ -470,7 +470,7 @@ namespace IxderixSQLCLRWrapper
 			Ixderix.SecureData.Enterprise.SqlClr.FPE FPEObject = null;
 			try{
 			    
-			    if (Utility.Utility.IsEmptyOrNull(ciphertext))
+			    if (Utility.IsEmptyOrNull(ciphertext))
 					return ciphertext;	
 				
 				FPEObject = FPEFactory.GetFPEObject(format, identity, sharedSecret, username, 
