@@ -12,7 +12,7 @@ namespace Security.Tests
         internal static readonly string PolicyPath =
             Path.Combine(Path.GetDirectoryName(typeof(FPETests).Assembly.Location), "policy.txt");
 
-        private static readonly string[] Cards = { "4111-1111-1111-1111", "5500 0000 0000 0004", "378282246310005" };
+        internal static readonly string[] Cards = { "4111-1111-1111-1111", "5500 0000 0000 0004", "378282246310005" };
 
         private static LibraryContext NewContext(bool allowShortFPE = false)
         {
