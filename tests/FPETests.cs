@@ -49,6 +49,7 @@ namespace Security.Tests
             using (var fromUrl = new LibraryContext.Builder().SetPolicyURL("file://" + PolicyPath).Build())
             {
                 Assert.Equal(NewFPE(fromFile).Protect(Cards[0]), NewFPE(fromUrl).Protect(Cards[0]));
+                fromFile.Dispose(); // and once more by the using block
             }
         }
 
@@ -134,7 +135,14 @@ namespace Security.Tests
             using (var context = NewContext())
             {
                 var wrongPassword = context.GetFPEBuilder("CC").SetUsernamePassword("alice", "wrong").Build();
+                for (int i = 0; i < 1000; i++)
+                {
+                    Assert.Throws<VeException>(() => wrongPassword.Protect(Cards[0]));
+                    Assert.Throws<VeException>(() => wrongPassword.Access(Cards[0]));
+                }
                 e = Assert.Throws<VeException>(() => wrongPassword.Protect(Cards[0]));
+                Assert.Equal("The credentials are not accepted.", e.Message);
+                e = Assert.Throws<VeException>(() => wrongPassword.Access(Cards[0]));
                 Assert.Equal("The credentials are not accepted.", e.Message);
 
                 var unknownFormat = context.GetFPEBuilder("IBAN").SetSharedSecret("shared-secret-1").Build();

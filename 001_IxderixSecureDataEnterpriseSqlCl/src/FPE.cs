@@ -320,7 +320,7 @@ namespace Ixderix.SecureData.Enterprise.SqlClr
                     out errmsg);
                 if (check != FPEErrorCode.FPE_OK)
                 {
-                    throw new VeException(String.Format(errmsg));
+                    throw new VeException(errmsg);
                 }
                 ciphertextArray = res.Split(separator);
             } 

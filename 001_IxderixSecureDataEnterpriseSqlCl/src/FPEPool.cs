@@ -47,8 +47,8 @@ namespace Ixderix.SecureData.Enterprise.SqlClr
                     }
                     else
                     {
-                        TotalProtectInstances++;
                         ret = CreateFPENative(FPEBuilder, true);
+                        TotalProtectInstances++;
                     }
                 }
                 else
@@ -72,8 +72,8 @@ namespace Ixderix.SecureData.Enterprise.SqlClr
                     }
                     else
                     {
-                        TotalAccessInstances++;
                         ret = CreateFPENative(FPEBuilder, false);
+                        TotalAccessInstances++;
                     }
                 }
                 else

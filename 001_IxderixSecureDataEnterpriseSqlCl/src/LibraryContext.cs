@@ -3,9 +3,10 @@
  * passes the builder to the LibraryContext constructor, which copies it, checks that a policy
  * source is set and hands every setting to the native SimpleAPI call that creates a library
  * context. That call writes the resulting native handle into the copied builder's field, where it
- * stays: GetNativeLibraryContext reads it, and Dispose passes it to the native destroy call. The
- * client ID setters check length and characters before storing anything, so a rejected value
- * leaves the builder unchanged. Equality and hashing cover only the settings, never the handle.
+ * stays until Dispose passes it to the native destroy call and clears it; GetNativeLibraryContext
+ * reads it. The client ID setters check length and characters before storing anything, so a
+ * rejected value leaves the builder unchanged. Equality and hashing cover only the settings, never
+ * the handle.
  */
 using System;
 using System.Text;
@@ -124,8 +125,8 @@ namespace Ixderix.SecureData.Enterprise.SqlClr
         /// <returns>The native SimpleAPI library context.</returns>
         internal IntPtr GetNativeLibraryContext() {
             // The value comes from the builder copy made in the constructor. Only the native
-            // create call writes that field, so a constructed instance always holds the handle
-            // that call produced.
+            // create call sets that field, so a constructed instance holds the handle that call
+            // produced until Dispose clears it.
             return LibraryContextBuilder.NativeLibraryContext;
         }
 
@@ -227,9 +228,10 @@ namespace Ixderix.SecureData.Enterprise.SqlClr
         /// <param name="disposing">If true, the native LibraryContext object will be deleted.</param>
         protected virtual void Dispose(bool disposing) {
             // A false argument does nothing, so the native handle is destroyed only when the
-            // public Dispose runs or a subclass calls this with true.
-            if (disposing) {
+            // public Dispose runs or a subclass calls this with true, and only once.
+            if (disposing && LibraryContextBuilder.NativeLibraryContext != IntPtr.Zero) {
                 SimpleAPINative.DestroyLibCtx(LibraryContextBuilder.NativeLibraryContext);
+                LibraryContextBuilder.NativeLibraryContext = IntPtr.Zero;
             }
         }
 

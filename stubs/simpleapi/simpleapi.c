@@ -201,13 +201,16 @@ int CreateFPE(void *libraryContext, void **fpe, int protect, const char *identit
               const char *sharedSecret, const char *username, const char *password, char **errorDetails)
 {
     library_context *ctx = libraryContext;
-    const policy_line *format_line = find(ctx, "format", format), *user;
+    const policy_line *format_line, *user;
     fpe_object *object;
     unsigned int length;
     unsigned char *message;
     size_t identity_length = identity ? strlen(identity) : 0;
     *fpe = NULL;
     *errorDetails = NULL;
+    if (!ctx)
+        return fail(errorDetails, SA_ERR_ARGUMENT, "The library context is missing or destroyed");
+    format_line = find(ctx, "format", format);
     if (!format_line || !format_line->value)
         return fail(errorDetails, SA_ERR_FORMAT, "The format %s is not in the policy", format ? format : "(null)");
     if (sharedSecret) {
