@@ -26,9 +26,9 @@ namespace IxderixSQLCLRWrapper
           myBuilder.SetSharedSecret(sharedSecret);
         }
 
-        if (dictionary != null && dictionary.ContainsKey(myBuilder))
+        lock (syncLock)
         {
-          lock (dictionary)
+          if (dictionary != null && dictionary.ContainsKey(myBuilder))
           {
             dictionary[myBuilder].FormatPreservingEncryption.Dispose();
             dictionary.Remove(myBuilder);
@@ -70,24 +70,24 @@ namespace IxderixSQLCLRWrapper
           myBuilder.SetSharedSecret(sharedSecret);
         }
 
-        if (dictionary != null && dictionary.ContainsKey(myBuilder))
+        lock (syncLock)
         {
-          myFormatPreserving = dictionary[myBuilder].FormatPreservingEncryption;
-        }
-        else
-        {
-          if (dictionary == null)
+          if (dictionary != null && dictionary.ContainsKey(myBuilder))
           {
-            dictionary = new Dictionary<Ixderix.SecureData.Enterprise.SqlClr.FPE.Builder, SafeFormatPreservingEncryption>();
+            myFormatPreserving = dictionary[myBuilder].FormatPreservingEncryption;
           }
-          SafeFormatPreservingEncryption handle = new SafeFormatPreservingEncryption(myBuilder.Build());
-
-          lock (dictionary)
+          else
           {
+            if (dictionary == null)
+            {
+              dictionary = new Dictionary<Ixderix.SecureData.Enterprise.SqlClr.FPE.Builder, SafeFormatPreservingEncryption>();
+            }
+            SafeFormatPreservingEncryption handle = new SafeFormatPreservingEncryption(myBuilder.Build());
+
             dictionary.Add(myBuilder, handle);
-          }
 
-          myFormatPreserving = dictionary[myBuilder].FormatPreservingEncryption;
+            myFormatPreserving = dictionary[myBuilder].FormatPreservingEncryption;
+          }
         }
       }
       catch (Ixderix.SecureData.Enterprise.SqlClr.VeException ex)
@@ -106,12 +106,12 @@ namespace IxderixSQLCLRWrapper
     {
       try
       {
-        if (dictionary != null)
+        lock (syncLock)
         {
-          ICollection<Ixderix.SecureData.Enterprise.SqlClr.FPE.Builder> keys = dictionary.Keys;
-
-          lock (dictionary)
+          if (dictionary != null)
           {
+            ICollection<Ixderix.SecureData.Enterprise.SqlClr.FPE.Builder> keys = dictionary.Keys;
+
             foreach (Ixderix.SecureData.Enterprise.SqlClr.FPE.Builder key in keys)
             {
               dictionary[key].FormatPreservingEncryption.Dispose();
@@ -140,5 +140,6 @@ namespace IxderixSQLCLRWrapper
     }
 
     private static Dictionary<Ixderix.SecureData.Enterprise.SqlClr.FPE.Builder, SafeFormatPreservingEncryption> dictionary;
+    private static readonly object syncLock = new object();
   }
 }

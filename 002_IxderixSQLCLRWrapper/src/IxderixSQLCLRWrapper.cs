@@ -3,6 +3,7 @@ using Ixderix.SecureData.Enterprise.SqlClr;
 using System.Data.SqlTypes;
 using Microsoft.SqlServer.Server;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Text;
 using static IxderixSQLCLRWrapper.Utility;
 
@@ -15,7 +16,7 @@ namespace IxderixSQLCLRWrapper
         private static string KeyStoreFileName = @"D:\sql\app\ixderix\GARVETRA.store";
         private static Dictionary<string, MyCryptoKey> LocalKeyStore;
         private static Dictionary<string, SafeLibraryContext> LocalLibraryKeyStore;
-        private static Dictionary<string, SafeFormatPreservingEncryption> LocalFPEKeyStore;
+        private static ConcurrentDictionary<string, SafeFormatPreservingEncryption> LocalFPEKeyStore;
         private static object syncLock = new object();
         #endregion
 
@@ -56,9 +57,6 @@ namespace IxderixSQLCLRWrapper
                         else if (!LocalLibraryKeyStore.ContainsKey(keyname))
                             return "Key name not in keystore, try reloading the keystore i.e. SELECT dbo.ReloadKeyStore()";
                     }
-                    if (LocalFPEKeyStore == null)
-                        LocalFPEKeyStore = new Dictionary<string, SafeFormatPreservingEncryption>();
-                    
                     Ixderix.SecureData.Enterprise.SqlClr.FPE.Builder fpeBuilder = LocalLibraryKeyStore[keyname].MyLibraryContext.GetFPEBuilder(format);
                     fpeBuilder.SetIdentity(LocalKeyStore[keyname].Identifier);
                     fpeBuilder.SetUsernamePassword(LocalKeyStore[keyname].UserName, LocalKeyStore[keyname].Password);
@@ -68,8 +66,11 @@ namespace IxderixSQLCLRWrapper
                     SafeFormatPreservingEncryption FormatPreservingEncryption = new SafeFormatPreservingEncryption(fpeBuilder.Build());
                     lock (syncLock)//Done at the end because build could possible fail or return null if one of the properties are missing.
                     {
+                        if (LocalFPEKeyStore == null)
+                            LocalFPEKeyStore = new ConcurrentDictionary<string, SafeFormatPreservingEncryption>();
                         sb.AppendLine("Added to LocalFPEKeyStore.. ");
-                        LocalFPEKeyStore.Add(keyname + format, FormatPreservingEncryption);
+                        if (!LocalFPEKeyStore.TryAdd(keyname + format, FormatPreservingEncryption))
+                            FormatPreservingEncryption.Dispose();//Another query cached one first
                     }
                 }
                 sb.AppendLine("Attempting encryption...");
@@ -83,7 +84,7 @@ namespace IxderixSQLCLRWrapper
                 if (LocalFPEKeyStore != null && LocalFPEKeyStore.ContainsKey(keyname + format))
                 {
                     LocalFPEKeyStore[keyname + format].FormatPreservingEncryption.Dispose();
-                    LocalFPEKeyStore.Remove(keyname + format);
+                    LocalFPEKeyStore.TryRemove(keyname + format, out _);
                 }
                 return Message + sb.ToString();
             }
@@ -111,8 +112,6 @@ namespace IxderixSQLCLRWrapper
                 }
                 else
                 {
-                    if (LocalFPEKeyStore == null)
-                        LocalFPEKeyStore = new Dictionary<string, SafeFormatPreservingEncryption>();
                     if (LocalKeyStore == null || LocalLibraryKeyStore == null)
                     {
                         sb.AppendLine("Loading LocalKeyStore");
@@ -138,8 +137,11 @@ namespace IxderixSQLCLRWrapper
                     SafeFormatPreservingEncryption FormatPreservingEncryption = new SafeFormatPreservingEncryption(fpeBuilder.Build());
                     lock (syncLock)//Done at the end because build could possible fail or return null if one of the properties are missing.
                     {
+                        if (LocalFPEKeyStore == null)
+                            LocalFPEKeyStore = new ConcurrentDictionary<string, SafeFormatPreservingEncryption>();
                         sb.AppendLine("Adding FPE to Dictionary");
-                        LocalFPEKeyStore.Add(keyname + format, FormatPreservingEncryption);
+                        if (!LocalFPEKeyStore.TryAdd(keyname + format, FormatPreservingEncryption))
+                            FormatPreservingEncryption.Dispose();//Another query cached one first
                     }
                 }
                 sb.AppendLine("Attempting to decrypt...");
@@ -153,7 +155,7 @@ namespace IxderixSQLCLRWrapper
                 if (LocalFPEKeyStore != null && LocalFPEKeyStore.ContainsKey(keyname + format))
                 {
                     LocalFPEKeyStore[keyname + format].FormatPreservingEncryption.Dispose();
-                    LocalFPEKeyStore.Remove(keyname + format);
+                    LocalFPEKeyStore.TryRemove(keyname + format, out _);
                 }
                 return Message + sb.ToString();
             }
@@ -180,8 +182,8 @@ namespace IxderixSQLCLRWrapper
             {
                 if (LocalKeyStore == null)
                 {
-                    LocalKeyStore = new Dictionary<string, MyCryptoKey>();
                     MyFileCryptoKey ms = MyFileCryptoKey.ReadKeyStore(KeyStoreFileName);
+                    LocalKeyStore = new Dictionary<string, MyCryptoKey>();
                     lock (syncLock)
                     {
                         for (int x = 0; x < ms.KeyStore.Count; x++)
@@ -201,6 +203,14 @@ namespace IxderixSQLCLRWrapper
                 {
                         lock (syncLock)
                         {
+                            if (LocalFPEKeyStore != null)
+                            {
+                                foreach (string key in LocalFPEKeyStore.Keys)
+                                {
+                                    LocalFPEKeyStore[key].Dispose();
+                                }
+                                LocalFPEKeyStore.Clear();
+                            }
                             foreach (string key in LocalLibraryKeyStore.Keys)
                             {
                                 LocalLibraryKeyStore[key].Dispose();
@@ -261,6 +271,14 @@ namespace IxderixSQLCLRWrapper
                 }                               
                     lock (IxderixSQLCLRWrapper.syncLock)
                     {
+                        if (LocalFPEKeyStore != null)
+                        {
+                            foreach (string key in LocalFPEKeyStore.Keys)
+                            {
+                                LocalFPEKeyStore[key].Dispose();
+                            }
+                            LocalFPEKeyStore.Clear();
+                        }
                         foreach (string key in LocalLibraryKeyStore.Keys)
                         {
                             LocalLibraryKeyStore[key].Dispose();
@@ -364,6 +382,7 @@ namespace IxderixSQLCLRWrapper
                         libCtx = new SafeLibraryContext(Builder.Build());
                     else
                     {
+                        FPEFactory.RemoveAll();
                         libCtx.MyLibraryContext.Dispose();
                         libCtx = new SafeLibraryContext(Builder.Build());
                     }

@@ -11,6 +11,7 @@ namespace IxderixSQLCLRWrapper
     public SafeFormatPreservingEncryption(Ixderix.SecureData.Enterprise.SqlClr.FPE formatKey) : base(true)
     {
       FormatPreservingEncryption = formatKey;
+      SetHandle(new System.IntPtr(1)); // any valid value, so that Dispose and the finalizer call ReleaseHandle
     }
 
     protected override bool ReleaseHandle()

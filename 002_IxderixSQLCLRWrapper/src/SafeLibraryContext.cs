@@ -11,6 +11,7 @@ namespace IxderixSQLCLRWrapper
     public SafeLibraryContext(LibraryContext libraryContext) : base(true)
     {
       MyLibraryContext = libraryContext;
+      SetHandle(new System.IntPtr(1)); // any valid value, so that Dispose and the finalizer call ReleaseHandle
     }
 
     protected override bool ReleaseHandle()

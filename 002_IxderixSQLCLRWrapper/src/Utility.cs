@@ -26,6 +26,7 @@ namespace IxderixSQLCLRWrapper
 
     public static string encrypyDecrypt(string input, string seed)
     {
+      if (input == null) return null;
       char[] key = ("KEY_PREFIX" + seed + "KEY_SUFFIX").ToCharArray();
       char[] output = new char[input.Length];
       for (int i = 0; i < input.Length; i++)
@@ -37,6 +38,7 @@ namespace IxderixSQLCLRWrapper
 
     public static string GetHexString(string input)
     {
+      if (input == null) return null;
       StringBuilder myBuilder = new StringBuilder();
       foreach (char c in input.ToCharArray())
       {
@@ -50,12 +52,13 @@ namespace IxderixSQLCLRWrapper
 
     public static string GetStringFromHex(string input)
     {
+      if (input == null) return null;
       StringBuilder myBuilder = new StringBuilder();
       string[] hexValuesSplit = input.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
       foreach (String hex in hexValuesSplit)
       {
-        string value = char.ConvertFromUtf32(Convert.ToInt32(hex, 16));
+        string value = ((char)Convert.ToInt32(hex, 16)).ToString();
         myBuilder.Append(value);
       }
 
@@ -102,6 +105,7 @@ namespace IxderixSQLCLRWrapper
       {
         ks.EncryptKeyStore();
         Utility.WriteToXmlZipFile<MyFileCryptoKey>(fileName, ks);
+        ks.DencryptKeyStore();
       }
 
       public static MyFileCryptoKey ReadKeyStore(string fileName)
