@@ -170,6 +170,17 @@ namespace IxderixSQLCLRWrapper
         }
         #endregion 
         #region "Do not save these into database"
+        private static void DisposeFPEKeyStore()
+        {
+            if (LocalFPEKeyStore != null)
+            {
+                foreach (string key in LocalFPEKeyStore.Keys)
+                {
+                    LocalFPEKeyStore[key].Dispose();
+                }
+                LocalFPEKeyStore.Clear();
+            }
+        }
         public static String GetLibrary(String keyname)
         {
             return IxderixSQLCLRWrapper.LoadKeyStore(keyname);
@@ -203,14 +214,7 @@ namespace IxderixSQLCLRWrapper
                 {
                         lock (syncLock)
                         {
-                            if (LocalFPEKeyStore != null)
-                            {
-                                foreach (string key in LocalFPEKeyStore.Keys)
-                                {
-                                    LocalFPEKeyStore[key].Dispose();
-                                }
-                                LocalFPEKeyStore.Clear();
-                            }
+                            DisposeFPEKeyStore();//The cached FPE objects go with the contexts they were built on
                             foreach (string key in LocalLibraryKeyStore.Keys)
                             {
                                 LocalLibraryKeyStore[key].Dispose();
@@ -271,14 +275,7 @@ namespace IxderixSQLCLRWrapper
                 }                               
                     lock (IxderixSQLCLRWrapper.syncLock)
                     {
-                        if (LocalFPEKeyStore != null)
-                        {
-                            foreach (string key in LocalFPEKeyStore.Keys)
-                            {
-                                LocalFPEKeyStore[key].Dispose();
-                            }
-                            LocalFPEKeyStore.Clear();
-                        }
+                        DisposeFPEKeyStore();//The cached FPE objects go with the contexts they were built on
                         foreach (string key in LocalLibraryKeyStore.Keys)
                         {
                             LocalLibraryKeyStore[key].Dispose();
