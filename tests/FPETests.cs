@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Security.Tests
 {
-    // Part 001 as a caller uses it, against the SimpleAPI stand-in and its sample policy.
+    // The library as a caller uses it, against the SimpleAPI stand-in and its sample policy.
     public class FPETests
     {
         internal static readonly string PolicyPath =

@@ -9,7 +9,7 @@ using Wrapper = IxderixSQLCLRWrapper.IxderixSQLCLRWrapper;
 
 namespace Security.Tests
 {
-    // Part 002's functions called as SQL Server calls them. They share static state, so these tests
+    // The wrapper's functions called as SQL Server calls them. They share static state, so these tests
     // run one after another in one collection, and each that uses it starts from Dispose.
     public class WrapperTests
     {

@@ -1,4 +1,4 @@
-// Part 001 as a library: builds a library context from a policy file, and an FPE from the format and
+// The library on its own: builds a library context from a policy file, and an FPE from the format and
 // credentials named on the command line, then protects and accesses each value given after them.
 using System;
 using Ixderix.SecureData.Enterprise.SqlClr;

@@ -1,4 +1,4 @@
-// Stands in for SQL Server, the host that loads part 002: each line of standard input is a call, a
+// Stands in for SQL Server, the host that loads the wrapper: each line of standard input is a call, a
 // function's name, then its arguments separated by | (NULL for a null). The name is bound to the
 // public static [SqlFunction] method of IxderixSQLCLRWrapper, each argument converted to its
 // parameter's type, and the result printed; all calls run in this one process, so the class's static

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the native SimpleAPI library and its policy server, built as
- * Ixderix.SecureData.SqlClr.Native.x64.dll so that part 001's P/Invoke calls reach it under
+ * Ixderix.SecureData.SqlClr.Native.x64.dll so that the library's P/Invoke calls reach it under
  * Mono. It is not the real library. The policy server is a plain-text policy file (policy.txt
  * beside this file shows its form), read from the policy file path or from a file:// policy
  * URL; no other URL is reachable. Protect and Access encipher the characters of the format's
