@@ -200,12 +200,12 @@ namespace Ixderix.SecureData.Enterprise.SqlClr
                 {
                     return false;
                 }
-                Builder objAsSDInstance = obj as Builder;
-                if (objAsSDInstance == null)
+                Builder builderObject = obj as Builder;
+                if (builderObject == null)
                 {
                     return false;
                 }
-                return Equals(objAsSDInstance);
+                return Equals(builderObject);
             }
 
             public override int GetHashCode()
@@ -213,12 +213,12 @@ namespace Ixderix.SecureData.Enterprise.SqlClr
                 int hash = 0;
 
                 hash = (SharedSecret == null) ? 0 : SharedSecret.GetHashCode();
-                hash = (hash * 0x21) + ((Username == null) ? 0 : Username.GetHashCode());
-                hash = (hash * 0x21) + ((Password == null) ? 0 : Password.GetHashCode());
-                hash = (hash * 0x21) + ((Identity == null) ? 0 : Identity.GetHashCode());
-                hash = (hash * 0x21) + ((Format == null) ? 0 : Format.GetHashCode());
+                hash = (hash * 33) + ((Username == null) ? 0 : Username.GetHashCode());
+                hash = (hash * 33) + ((Password == null) ? 0 : Password.GetHashCode());
+                hash = (hash * 33) + ((Identity == null) ? 0 : Identity.GetHashCode());
+                hash = (hash * 33) + ((Format == null) ? 0 : Format.GetHashCode());
 
-                hash = (hash * 0x21) + LibContext.LibraryContextBuilder.GetHashCode();
+                hash = (hash * 33) + LibContext.LibraryContextBuilder.GetHashCode();
 
                 return hash;
             }
@@ -310,11 +310,11 @@ namespace Ixderix.SecureData.Enterprise.SqlClr
 
             try
             {
-                String plianconcat = Utilities.Concat(plaintexts, (char)FPE.separator);
+                String concatPlain = Utilities.Concat(plaintexts, FPE.separator);
                 FPEObject = pool.AcquireProtect(FPEBuilder);
                 int check = SimpleAPINative.ProtectDataRanges(
                     FPEObject,
-                    plianconcat,
+                    concatPlain,
                     (uint)plaintexts.Length,
                     out res,
                     out errmsg);
@@ -489,7 +489,7 @@ namespace Ixderix.SecureData.Enterprise.SqlClr
             }
             try
             {
-                String concatCipher = Utilities.Concat(ciphertexts, (char)FPE.separator);
+                String concatCipher = Utilities.Concat(ciphertexts, FPE.separator);
                 FPEObject = pool.AcquireAccess(FPEBuilder);
                 int check = SimpleAPINative.AccessDataRanges(
                     FPEObject,

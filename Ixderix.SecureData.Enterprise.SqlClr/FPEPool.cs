@@ -15,16 +15,16 @@ namespace Ixderix.SecureData.Enterprise.SqlClr
         /// Uses FPEBuilder given to it to create new native FPE objects.
         /// </summary>
         /// <param name="FPEBuilder"></param>
-        /// <param name="protct"></param>
+        /// <param name="protect"></param>
         /// <returns></returns>
         /// <exception cref="VeException">Thrown if failed to create native FPE objects.</exception>
-        private IntPtr CreateFPENative(FPE.Builder FPEBuilder, bool protct)
+        private IntPtr CreateFPENative(FPE.Builder FPEBuilder, bool protect)
         {
             IntPtr FPEObject = IntPtr.Zero;
             String errmsg = null;
 
             int res = SimpleAPINative.CreateFPE(FPEBuilder.LibContext.GetNativeLibraryContext(), out FPEObject,
-                protct ? 1 : 0,
+                protect ? 1 : 0,
                 FPEBuilder.Identity, FPEBuilder.Format, FPEBuilder.SharedSecret,
                 FPEBuilder.Username, FPEBuilder.Password, out errmsg);
             if (res != FPEErrorCode.FPE_OK)

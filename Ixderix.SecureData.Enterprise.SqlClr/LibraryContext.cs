@@ -79,7 +79,7 @@ namespace Ixderix.SecureData.Enterprise.SqlClr
 
                 // Zero means success; any other status is handed to VeException together with the
                 // message text returned by the native call.
-                if(status != 0) {
+                if(status != FPEErrorCode.FPE_OK) {
                     throw new VeException(null, status, statusMessage);
                 }
             }
