@@ -63,14 +63,14 @@ namespace IxderixSQLCLRWrapper
                     sb.AppendLine("Keyname:" + keyname);
                     sb.AppendLine("Identifier:" + LocalKeyStore[keyname].Identifier);
                     sb.AppendLine("UserName:" + LocalKeyStore[keyname].UserName);
-                    SafeFormatPreservingEncryption FormatPreservingEncryption = new SafeFormatPreservingEncryption(fpeBuilder.Build());
+                    SafeFormatPreservingEncryption formatPreservingEncryption = new SafeFormatPreservingEncryption(fpeBuilder.Build());
                     lock (syncLock)//Done at the end because build could possible fail or return null if one of the properties are missing.
                     {
                         if (LocalFPEKeyStore == null)
                             LocalFPEKeyStore = new ConcurrentDictionary<string, SafeFormatPreservingEncryption>();
                         sb.AppendLine("Added to LocalFPEKeyStore.. ");
-                        if (!LocalFPEKeyStore.TryAdd(keyname + format, FormatPreservingEncryption))
-                            FormatPreservingEncryption.Dispose();//Another query cached one first
+                        if (!LocalFPEKeyStore.TryAdd(keyname + format, formatPreservingEncryption))
+                            formatPreservingEncryption.Dispose();//Another query cached one first
                     }
                 }
                 sb.AppendLine("Attempting encryption...");
@@ -134,14 +134,14 @@ namespace IxderixSQLCLRWrapper
                     sb.AppendLine("UserName:" + LocalKeyStore[keyname].UserName);
                     fpeBuilder.SetIdentity(LocalKeyStore[keyname].Identifier);
                     fpeBuilder.SetUsernamePassword(LocalKeyStore[keyname].UserName, LocalKeyStore[keyname].Password);
-                    SafeFormatPreservingEncryption FormatPreservingEncryption = new SafeFormatPreservingEncryption(fpeBuilder.Build());
+                    SafeFormatPreservingEncryption formatPreservingEncryption = new SafeFormatPreservingEncryption(fpeBuilder.Build());
                     lock (syncLock)//Done at the end because build could possible fail or return null if one of the properties are missing.
                     {
                         if (LocalFPEKeyStore == null)
                             LocalFPEKeyStore = new ConcurrentDictionary<string, SafeFormatPreservingEncryption>();
                         sb.AppendLine("Adding FPE to Dictionary");
-                        if (!LocalFPEKeyStore.TryAdd(keyname + format, FormatPreservingEncryption))
-                            FormatPreservingEncryption.Dispose();//Another query cached one first
+                        if (!LocalFPEKeyStore.TryAdd(keyname + format, formatPreservingEncryption))
+                            formatPreservingEncryption.Dispose();//Another query cached one first
                     }
                 }
                 sb.AppendLine("Attempting to decrypt...");
@@ -193,13 +193,13 @@ namespace IxderixSQLCLRWrapper
             {
                 if (LocalKeyStore == null)
                 {
-                    MyFileCryptoKey ms = MyFileCryptoKey.ReadKeyStore(KeyStoreFileName);
+                    MyFileCryptoKey fileKeyStore = MyFileCryptoKey.ReadKeyStore(KeyStoreFileName);
                     LocalKeyStore = new Dictionary<string, MyCryptoKey>();
                     lock (syncLock)
                     {
-                        for (int x = 0; x < ms.KeyStore.Count; x++)
+                        for (int x = 0; x < fileKeyStore.KeyStore.Count; x++)
                         {
-                            LocalKeyStore.Add(ms.KeyStore[x].KeyName,ms.KeyStore[x]);
+                            LocalKeyStore.Add(fileKeyStore.KeyStore[x].KeyName,fileKeyStore.KeyStore[x]);
                         }
                     }
                 }
@@ -224,8 +224,8 @@ namespace IxderixSQLCLRWrapper
                             {
                                 foreach (string key in LocalKeyStore.Keys)
                                 {
-                                    SafeLibraryContext SafeLibraryContext = new SafeLibraryContext(new Ixderix.SecureData.Enterprise.SqlClr.LibraryContext.Builder().SetPolicyURL(LocalKeyStore[key].URL).SetFileCachePath(@"D:\sql\app\ixderix\cache").SetClientIdProduct("IxderixSQLCLRWrapper", "1").EnableMemoryCache(false).AllowShortFPE(true).Build());
-                                    LocalLibraryKeyStore.Add(LocalKeyStore[key].KeyName, SafeLibraryContext);
+                                    SafeLibraryContext safeLibraryContext = new SafeLibraryContext(new Ixderix.SecureData.Enterprise.SqlClr.LibraryContext.Builder().SetPolicyURL(LocalKeyStore[key].URL).SetFileCachePath(@"D:\sql\app\ixderix\cache").SetClientIdProduct("IxderixSQLCLRWrapper", "1").EnableMemoryCache(false).AllowShortFPE(true).Build());
+                                    LocalLibraryKeyStore.Add(LocalKeyStore[key].KeyName, safeLibraryContext);
                                 }
                             }
                             catch (Ixderix.SecureData.Enterprise.SqlClr.VeException ex)
@@ -264,10 +264,10 @@ namespace IxderixSQLCLRWrapper
                     LocalKeyStore = new Dictionary<string, MyCryptoKey>();
                 }
                 LocalKeyStore.Clear();                
-                MyFileCryptoKey ms = MyFileCryptoKey.ReadKeyStore(KeyStoreFileName);
-                for (int x = 0; x < ms.KeyStore.Count; x++)
+                MyFileCryptoKey fileKeyStore = MyFileCryptoKey.ReadKeyStore(KeyStoreFileName);
+                for (int x = 0; x < fileKeyStore.KeyStore.Count; x++)
                 {
-                    LocalKeyStore.Add(ms.KeyStore[x].KeyName, ms.KeyStore[x]);
+                    LocalKeyStore.Add(fileKeyStore.KeyStore[x].KeyName, fileKeyStore.KeyStore[x]);
                 }
                 if (LocalLibraryKeyStore == null)
                 {
@@ -285,8 +285,8 @@ namespace IxderixSQLCLRWrapper
                         {
                             foreach (string key in LocalKeyStore.Keys)
                             {
-                                SafeLibraryContext SafeLibraryContext = new SafeLibraryContext(new Ixderix.SecureData.Enterprise.SqlClr.LibraryContext.Builder().SetPolicyURL(LocalKeyStore[key].URL).SetFileCachePath(@"D:\sql\app\ixderix\cache").SetClientIdProduct("IxderixSQLCLRWrapper", "1").EnableMemoryCache(false).AllowShortFPE(true).Build());
-                                LocalLibraryKeyStore.Add(LocalKeyStore[key].KeyName, SafeLibraryContext);
+                                SafeLibraryContext safeLibraryContext = new SafeLibraryContext(new Ixderix.SecureData.Enterprise.SqlClr.LibraryContext.Builder().SetPolicyURL(LocalKeyStore[key].URL).SetFileCachePath(@"D:\sql\app\ixderix\cache").SetClientIdProduct("IxderixSQLCLRWrapper", "1").EnableMemoryCache(false).AllowShortFPE(true).Build());
+                                LocalLibraryKeyStore.Add(LocalKeyStore[key].KeyName, safeLibraryContext);
                                 Message += "\t Added:" + LocalKeyStore[key].KeyName;
                             }
                         }
@@ -362,26 +362,26 @@ namespace IxderixSQLCLRWrapper
         String productVersion, Boolean enableMemoryCache, Boolean allowShortFPE)
         {
             String returnString = "Passed.";
-            LibraryContext.Builder Builder = new LibraryContext.Builder();
+            LibraryContext.Builder builder = new LibraryContext.Builder();
             if (Utility.NotNull(policyURL))
-                Builder = Builder.SetPolicyURL(policyURL);
+                builder = builder.SetPolicyURL(policyURL);
             if (Utility.NotNull(fileCachePath))
-                Builder = Builder.SetFileCachePath(fileCachePath);
+                builder = builder.SetFileCachePath(fileCachePath);
             if (Utility.NotNull(productId))
-                Builder = Builder.SetClientIdProduct(productId, productVersion);
-            Builder = Builder.EnableMemoryCache(enableMemoryCache);
-            Builder = Builder.AllowShortFPE(allowShortFPE);
+                builder = builder.SetClientIdProduct(productId, productVersion);
+            builder = builder.EnableMemoryCache(enableMemoryCache);
+            builder = builder.AllowShortFPE(allowShortFPE);
             try
             {
                 lock (IxderixSQLCLRWrapper.syncLock)
                 {
                     if (libCtx == null)
-                        libCtx = new SafeLibraryContext(Builder.Build());
+                        libCtx = new SafeLibraryContext(builder.Build());
                     else
                     {
                         FPEFactory.RemoveAll();
                         libCtx.MyLibraryContext.Dispose();
-                        libCtx = new SafeLibraryContext(Builder.Build());
+                        libCtx = new SafeLibraryContext(builder.Build());
                     }
                 }
             }

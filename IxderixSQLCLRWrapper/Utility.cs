@@ -24,7 +24,7 @@ namespace IxderixSQLCLRWrapper
       return true;
     }
 
-    public static string encrypyDecrypt(string input, string seed)
+    public static string encryptDecrypt(string input, string seed)
     {
       if (input == null) return null;
       char[] key = ("KEY_PREFIX" + seed + "KEY_SUFFIX").ToCharArray();
@@ -67,15 +67,14 @@ namespace IxderixSQLCLRWrapper
 
     public static void WriteToXmlZipFile<T>(string filePath, T objectToWrite) where T : new()
     {
-      using (System.IO.FileStream outfile = System.IO.File.Create(filePath))
+      using (FileStream outfile = File.Create(filePath))
       {
-        using (System.IO.Compression.GZipStream gzipStream = new System.IO.Compression.GZipStream(outfile, System.IO.Compression.CompressionMode.Compress))
+        using (GZipStream gzipStream = new GZipStream(outfile, CompressionMode.Compress))
         {
           using (StreamWriter streamWriter = new StreamWriter(gzipStream))
           {
             XmlSerializer serializer = new XmlSerializer(typeof(T));
             serializer.Serialize(streamWriter, objectToWrite);
-            return;
           }
         }
       }
@@ -83,9 +82,9 @@ namespace IxderixSQLCLRWrapper
 
     public static T ReadFromXmlZipFile<T>(string filePath) where T : new()
     {
-      using (FileStream isinfile = File.OpenRead(filePath))
+      using (FileStream infile = File.OpenRead(filePath))
       {
-        using (GZipStream gzipStream = new GZipStream(isinfile, CompressionMode.Decompress, true))
+        using (GZipStream gzipStream = new GZipStream(infile, CompressionMode.Decompress, true))
         {
           using (StreamReader streamReader = new StreamReader(gzipStream))
           {
@@ -105,13 +104,13 @@ namespace IxderixSQLCLRWrapper
       {
         ks.EncryptKeyStore();
         Utility.WriteToXmlZipFile<MyFileCryptoKey>(fileName, ks);
-        ks.DencryptKeyStore();
+        ks.DecryptKeyStore();
       }
 
       public static MyFileCryptoKey ReadKeyStore(string fileName)
       {
         MyFileCryptoKey returnValue = Utility.ReadFromXmlZipFile<MyFileCryptoKey>(fileName);
-        returnValue.DencryptKeyStore();
+        returnValue.DecryptKeyStore();
         return returnValue;
       }
 
@@ -119,35 +118,23 @@ namespace IxderixSQLCLRWrapper
       {
         for (int i = 0; i < KeyStore.Count; i++)
         {
-          string tmpURL = KeyStore[i].URL;
-          string tmpPassword = KeyStore[i].Password;
-          string tmpKeyName = KeyStore[i].KeyName;
-          string tmpUserName = KeyStore[i].UserName;
-          string tmpIdentifier = KeyStore[i].Identifier;
-
-          KeyStore[i].URL = Utility.GetHexString(Utility.encrypyDecrypt(tmpURL, Environment.MachineName));
-          KeyStore[i].Password = Utility.GetHexString(Utility.encrypyDecrypt(tmpPassword, Environment.MachineName));
-          KeyStore[i].KeyName = Utility.GetHexString(Utility.encrypyDecrypt(tmpKeyName, Environment.MachineName));
-          KeyStore[i].UserName = Utility.GetHexString(Utility.encrypyDecrypt(tmpUserName, Environment.MachineName));
-          KeyStore[i].Identifier = Utility.GetHexString(Utility.encrypyDecrypt(tmpIdentifier, Environment.MachineName));
+          KeyStore[i].URL = Utility.GetHexString(Utility.encryptDecrypt(KeyStore[i].URL, Environment.MachineName));
+          KeyStore[i].Password = Utility.GetHexString(Utility.encryptDecrypt(KeyStore[i].Password, Environment.MachineName));
+          KeyStore[i].KeyName = Utility.GetHexString(Utility.encryptDecrypt(KeyStore[i].KeyName, Environment.MachineName));
+          KeyStore[i].UserName = Utility.GetHexString(Utility.encryptDecrypt(KeyStore[i].UserName, Environment.MachineName));
+          KeyStore[i].Identifier = Utility.GetHexString(Utility.encryptDecrypt(KeyStore[i].Identifier, Environment.MachineName));
         }
       }
 
-      private void DencryptKeyStore()
+      private void DecryptKeyStore()
       {
         for (int i = 0; i < KeyStore.Count; i++)
         {
-          string tmpURL = Utility.GetStringFromHex(KeyStore[i].URL);
-          string tmpPassword = Utility.GetStringFromHex(KeyStore[i].Password);
-          string tmpKeyName = Utility.GetStringFromHex(KeyStore[i].KeyName);
-          string tmpUserName = Utility.GetStringFromHex(KeyStore[i].UserName);
-          string tmpIdentifier = Utility.GetStringFromHex(KeyStore[i].Identifier);
-
-          KeyStore[i].URL = Utility.encrypyDecrypt(tmpURL, Environment.MachineName);
-          KeyStore[i].Password = Utility.encrypyDecrypt(tmpPassword, Environment.MachineName);
-          KeyStore[i].KeyName = Utility.encrypyDecrypt(tmpKeyName, Environment.MachineName);
-          KeyStore[i].UserName = Utility.encrypyDecrypt(tmpUserName, Environment.MachineName);
-          KeyStore[i].Identifier = Utility.encrypyDecrypt(tmpIdentifier, Environment.MachineName);
+          KeyStore[i].URL = Utility.encryptDecrypt(Utility.GetStringFromHex(KeyStore[i].URL), Environment.MachineName);
+          KeyStore[i].Password = Utility.encryptDecrypt(Utility.GetStringFromHex(KeyStore[i].Password), Environment.MachineName);
+          KeyStore[i].KeyName = Utility.encryptDecrypt(Utility.GetStringFromHex(KeyStore[i].KeyName), Environment.MachineName);
+          KeyStore[i].UserName = Utility.encryptDecrypt(Utility.GetStringFromHex(KeyStore[i].UserName), Environment.MachineName);
+          KeyStore[i].Identifier = Utility.encryptDecrypt(Utility.GetStringFromHex(KeyStore[i].Identifier), Environment.MachineName);
         }
       }
     }
