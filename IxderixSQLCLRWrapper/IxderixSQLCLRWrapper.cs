@@ -521,15 +521,8 @@ namespace IxderixSQLCLRWrapper
 						libCtx.Dispose();
 						libCtx = null;
                     }
-                    if (LocalFPEKeyStore != null)
-                    {
-                        foreach (string key in LocalFPEKeyStore.Keys)
-                        {
-                            LocalFPEKeyStore[key].FormatPreservingEncryption.Dispose();
-                        }
-                        LocalFPEKeyStore.Clear();
-                        LocalFPEKeyStore = null;
-                    }
+                    DisposeFPEKeyStore();
+                    LocalFPEKeyStore = null;
                     if (LocalLibraryKeyStore != null)
                     {
                         foreach (string key in LocalLibraryKeyStore.Keys)
